@@ -1,0 +1,1255 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using b;
+
+internal partial class Module1
+{
+    [FixedAddressValueType]
+    internal static int domainUnloaded;
+
+    [FixedAddressValueType]
+    internal static Progress.State progressState1;
+
+    [FixedAddressValueType]
+    internal static bool moduleInitialized;
+
+    [FixedAddressValueType]
+    internal static Progress.State progressState2;
+
+    [FixedAddressValueType]
+    internal static int appDomainInitialized;
+
+    [FixedAddressValueType]
+    internal static Progress.State progressState3;
+
+    [FixedAddressValueType]
+    internal static Progress.State progressState4;
+
+    [FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+
+    [FixedAddressValueType]
+    internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+
+    [FixedAddressValueType]
+    internal unsafe static delegate*<void>* __onexitend_app_domain;
+
+    [FixedAddressValueType]
+    internal unsafe static void* defaultDomainHandle;
+
+    [FixedAddressValueType]
+    internal static int defaultDomainRefCount;
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void QSR_GetViconnetFullPath(sbyte* p0, e_QS_PathType p1, sbyte* p2, sbyte* p3, uint p4);
+
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void* _getFiberPtrId();
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern void _amsg_exit(int p0);
+
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void __security_init_cookie();
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern void Sleep(uint p0);
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void kp(string p0, Exception p1);
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void kp(string p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern void kq();
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern void kr(Exception p0, Exception p1);
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ks(EventHandler p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern void _cexit();
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe void* _encode_pointer(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern unsafe void* _decode_pointer(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern unsafe void* _encoded_null();
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _endthreadex(uint p0);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void OutputDebugMessageFunc(sbyte* p0, int p1, sbyte* p2, uint p3, sbyte* p4, s_DebugStream* p5, uint p6, void* p7, sbyte* p8);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int QSR_IsItemInList(s_QS_List* p0, void* p1);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void GetSystemTime(_SYSTEMTIME* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe int DestroyWindow(HWND__* p0);
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int MoveToEx(HDC__* p0, int p1, int p2, tagPOINT* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int QSR_IsSiteIDEqual(s_QS_SiteID* p0, s_QS_SiteID* p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe uint GetDlgItemInt(HWND__* p0, int p1, int* p2, int p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe int GetWindowRect(HWND__* p0, tagRECT* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* QSSYS_AllocBasic(uint p0);
+
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe int QSR_GetViconnetPath(sbyte* p0, uint p1);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void QSR_CopySiteID(s_QS_SiteID* p0, s_QS_SiteID* p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int FillRect(HDC__* p0, tagRECT* p1, HBRUSH__* p2);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe int DebugInitializeOnce(sbyte* p0, sbyte* p1, sbyte* p2);
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int LineTo(HDC__* p0, int p1, int p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int DrawTextA(HDC__* p0, sbyte* p1, int p2, tagRECT* p3, uint p4);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern unsafe int QSR_IsListEmpty(s_QS_List* p0);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe void* LockResource(void* p0);
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe uint SetTextColor(HDC__* p0, uint p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe e_QSR_RESULT QSR_DestroyList(s_QS_List* p0);
+
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe HFONT__* CreateFontA(int p0, int p1, int p2, int p3, int p4, uint p5, uint p6, uint p7, uint p8, uint p9, uint p10, uint p11, uint p12, sbyte* p13);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern int DebugTerminateOnce();
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void QSR_CopyDevAddr(s_QS_DeviceAddress* p0, s_QS_DeviceAddress* p1);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe uint GetPrivateProfileStringA(sbyte* p0, sbyte* p1, sbyte* p2, sbyte* p3, uint p4, sbyte* p5);
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint SetBkColor(HDC__* p0, uint p1);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* GlobalFree(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int GetTextFaceA(HDC__* p0, int p1, sbyte* p2);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int GetClientRect(HWND__* p0, tagRECT* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void QSR_DevAddrToString(s_QS_DeviceAddress* p0, sbyte* p1, uint p2);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern uint GetLastError();
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int SetBkMode(HDC__* p0, int p1);
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int strcmp(sbyte* p0, sbyte* p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int DeleteObject(void* p0);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int GlobalUnlock(void* p0);
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe void* SelectObject(HDC__* p0, void* p1);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void QSSYS_FreeBasic(void* p0);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe e_QSR_RESULT QSR_RemoveItemByPointer(s_QS_List* p0, void* p1);
+
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int SetDlgItemInt(HWND__* p0, int p1, uint p2, int p3);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern unsafe void* memset(void* p0, int p1, uint p2);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe uint SizeofResource(HINSTANCE__* p0, HRSRC__* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe void* GlobalAlloc(uint p0, uint p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int SetWindowPos(HWND__* p0, HWND__* p1, int p2, int p3, int p4, int p5, uint p6);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int ShowWindow(HWND__* p0, int p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern unsafe void ConvertQSTimeToQSSystemTime(s_QS_Time* p0, s_QS_SystemTime* p1);
+
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int FrameRect(HDC__* p0, tagRECT* p1, HBRUSH__* p2);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern unsafe uint strlen(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe void* GlobalLock(void* p0);
+
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe HPEN__* CreatePen(int p0, int p1, uint p2);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe void* LoadResource(HINSTANCE__* p0, HRSRC__* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int GetTextMetricsA(HDC__* p0, tagTEXTMETRICA* p1);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe int GetDlgCtrlID(HWND__* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("USER32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe uint GetDlgItemTextA(HWND__* p0, int p1, sbyte* p2, int p3);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe HRSRC__* FindResourceA(HINSTANCE__* p0, sbyte* p1, sbyte* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe e_QSR_RESULT QSR_InsertItem(s_QS_List* p0, void* p1, int p2, sbyte* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    public static extern unsafe s_QS_List* QSR_CreateList(sbyte* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("GDI32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe HBRUSH__* CreateSolidBrush(uint p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe e_QSR_RESULT QSR_StringToDevAddr(sbyte* p0, s_QS_DeviceAddress* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int QSR_DoesFileExist(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("VSMS_WrapperAdapter", CallingConvention = CallingConvention.Cdecl)]
+    public static extern unsafe int QSR_CloseFile(QSR_FileHandle__* p0, int p1);
+
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int WritePrivateProfileStringA(sbyte* p0, sbyte* p1, sbyte* p2, sbyte* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    public static extern unsafe void GetLocalTime(_SYSTEMTIME* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void QSR_DestroyIterator(s_QS_ListIterator* p0);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe int QSR_IsDevAddrEqual(s_QS_DeviceAddress* p0, s_QS_DeviceAddress* p1);
+
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe s_QS_ListIterator* QSR_CreateIterator(s_QS_List* p0, sbyte* p1);
+
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int atoi(sbyte* p0);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    public static extern unsafe void* QSR_GetNextInList(s_QS_ListIterator* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
+    public static extern unsafe QSR_FileHandle__* QSR_CreateFile(sbyte* p0, int p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    public static extern unsafe int _itoa_s(int p0, sbyte* p1, uint p2, int p3);
+
+    /// <summary>
+    /// Fills fixed byte offsets 4 to 52 of the colour structure from the first element with each
+    /// tag name. Offset 0 is never written. An empty element or a missing tag gives the default
+    /// shown. Text that is not numeric makes Convert.ToUInt64 throw FormatException, and a negative
+    /// value throws OverflowException. Either exception leaves the fields written so far in place.
+    /// </summary>
+    internal static unsafe void XmlDocToQSDColorInformation(XmlDocument Doc, s_QSC_ColorInformation* sColorInformation)
+    {
+        XmlNodeList elementsByTagName;
+        if ((elementsByTagName = Doc.GetElementsByTagName("FrameBackground")).Count > 0)
+        {
+            // InnerXml is used rather than InnerText, so any child markup or entity text reaches
+            // Convert as written. The cast to int keeps only the low 32 bits of the value.
+            string innerText = elementsByTagName.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 4) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 4598036);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 4) = 4598036;
+        }
+        XmlNodeList elementsByTagName2;
+        if ((elementsByTagName2 = Doc.GetElementsByTagName("FrameEdgeShadowExternal")).Count > 0)
+        {
+            string innerText = elementsByTagName2.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 8) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 5265995);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 8) = 5265995;
+        }
+        XmlNodeList elementsByTagName3;
+        if ((elementsByTagName3 = Doc.GetElementsByTagName("FrameEdgeLightExternal")).Count > 0)
+        {
+            string innerText = elementsByTagName3.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 12) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 8425856);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 12) = 8425856;
+        }
+        XmlNodeList elementsByTagName4;
+        if ((elementsByTagName4 = Doc.GetElementsByTagName("ButtonUpBackground")).Count > 0)
+        {
+            string innerText = elementsByTagName4.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 16) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 5718581);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 16) = 5718581;
+        }
+        XmlNodeList elementsByTagName5;
+        if ((elementsByTagName5 = Doc.GetElementsByTagName("BtClrTextUp")).Count > 0)
+        {
+            string innerText = elementsByTagName5.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 28) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12961221);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 28) = 12961221;
+        }
+        XmlNodeList elementsByTagName6;
+        if ((elementsByTagName6 = Doc.GetElementsByTagName("BtUp3DShadow")).Count > 0)
+        {
+            string innerText = elementsByTagName6.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 24) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1322260);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 24) = 1322260;
+        }
+        XmlNodeList elementsByTagName7;
+        if ((elementsByTagName7 = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
+        {
+            string innerText = elementsByTagName7.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 40) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12632256);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 40) = 12632256;
+        }
+        XmlNodeList elementsByTagName8;
+        if ((elementsByTagName8 = Doc.GetElementsByTagName("ButtonDownBackground")).Count > 0)
+        {
+            string innerText = elementsByTagName8.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 32) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 5718581);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 32) = 5718581;
+        }
+        XmlNodeList elementsByTagName9;
+        if ((elementsByTagName9 = Doc.GetElementsByTagName("BtClrTextDown")).Count > 0)
+        {
+            string innerText = elementsByTagName9.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 44) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1166530);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 44) = 1166530;
+        }
+        XmlNodeList elementsByTagName10;
+        if ((elementsByTagName10 = Doc.GetElementsByTagName("BtDown3DShadow")).Count > 0)
+        {
+            string innerText = elementsByTagName10.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 36) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12632256);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 36) = 12632256;
+        }
+        XmlNodeList elementsByTagName11;
+        if ((elementsByTagName11 = Doc.GetElementsByTagName("BtUp3DLight")).Count > 0)
+        {
+            string innerText = elementsByTagName11.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 20) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12632256);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 20) = 12632256;
+        }
+        XmlNodeList elementsByTagName12;
+        // BtDown3DLight is read a second time into offset 40. This later write wins, so when the
+        // element is missing or empty the final value is 1322260, not 12632256.
+        if ((elementsByTagName12 = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
+        {
+            string innerText = elementsByTagName12.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 40) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1322260);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 40) = 1322260;
+        }
+        XmlNodeList elementsByTagName13;
+        // The two edge sizes at offsets 48 and 52 are plain counts with defaults 3 and 1. They are
+        // parsed the same way as the colours.
+        if ((elementsByTagName13 = Doc.GetElementsByTagName("DialogEdgeSize")).Count > 0)
+        {
+            string innerText = elementsByTagName13.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 48) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 3);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 48) = 3;
+        }
+        XmlNodeList elementsByTagName14;
+        if ((elementsByTagName14 = Doc.GetElementsByTagName("ButtonEdgeSize")).Count > 0)
+        {
+            string innerText = elementsByTagName14.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 52) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1);
+        }
+        else
+        {
+            *(int*)((byte*)sColorInformation + 52) = 1;
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsModuleLoadAllowed()
+    {
+        // uint.MaxValue in a reason field means it was never set. Loading is refused only while
+        // the DLL-main reason is 0 or 1 and the other reason is unset.
+        if (__native_dllmain_reason == uint.MaxValue)
+        {
+            return true;
+        }
+        if (__native_vcclrit_reason != uint.MaxValue)
+        {
+            return true;
+        }
+        return __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
+    }
+
+    internal unsafe static int KeepAliveOnExit(void* cookie)
+    {
+        // Returns 0 in every case. The cookie is not used.
+        GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsInitializationNeeded()
+    {
+        // Initialisation is needed if the first check holds and bu is clear. It is also needed if
+        // the second check holds, bw is clear and native startup is still uninitialised.
+        return (iw() && !bu) || (ix() && !bw && __native_startup_state == __enative_startup_state.__uninitialized);
+    }
+
+    internal static void ResetAppDomainInitialized()
+    {
+        appDomainInitialized = 0;
+    }
+
+    internal static void ResetDomainUnloaded()
+    {
+        domainUnloaded = 0;
+    }
+
+    internal static void ResetModuleInitialized()
+    {
+        moduleInitialized = false;
+    }
+
+    internal static void ResetProgressState3()
+    {
+        progressState3 = Progress.State.Uninitialized;
+    }
+
+    internal static void ResetProgressState2()
+    {
+        progressState2 = Progress.State.Uninitialized;
+    }
+
+    internal static void ResetProgressState4()
+    {
+        progressState4 = Progress.State.Uninitialized;
+    }
+
+    internal static void ResetProgressState1()
+    {
+        progressState1 = Progress.State.Uninitialized;
+    }
+
+    internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* languageSupport)
+    {
+        // The message stored on the handle is the text that InitializeModule reports if a later
+        // step fails.
+        SetHandleTarget((h*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        iz();
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static void RegisterUnloadEvents(LanguageSupport* languageSupport)
+    {
+        SetHandleTarget((h*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+        ks(new EventHandler(DomainUnload));
+    }
+
+    internal static void RunAppExitCallbacks()
+    {
+        _app_exit_callback();
+    }
+
+    internal unsafe static int NativeExitCallback(void* cookie)
+    {
+        // The exit callbacks run first, then the flags are cleared. _cexit runs and the startup
+        // state is reset only when cb is set, so this happens at most once per cb cycle.
+        _exit_callback();
+        bu = false;
+        if (cb)
+        {
+            _cexit();
+            __native_startup_state = __enative_startup_state.__uninitialized;
+            cb = false;
+        }
+        bw = false;
+        return 0;
+    }
+
+    [PrePrepareMethod]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static void DomainUnload(object source, EventArgs arguments)
+    {
+        // The exchange lets only the first unload event on an initialised domain run the exit
+        // callbacks. Later events see domainUnloaded already set to 1.
+        if (appDomainInitialized != 0 && Interlocked.Exchange(ref domainUnloaded, 1) == 0)
+        {
+            // The decrement is taken before the callbacks run. jq runs only for the caller that
+            // brings bx to zero.
+            bool num = Interlocked.Decrement(ref bx) == 0;
+            _app_exit_callback();
+            if (num)
+            {
+                jq();
+            }
+        }
+    }
+
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [DebuggerStepThrough]
+    internal unsafe static void CleanupAfterFailure(LanguageSupport* languageSupport, Exception innerException)
+    {
+        try
+        {
+            // Undoes the increment made in InitializeModule. The last reference also runs jq.
+            bool num = Interlocked.Decrement(ref bx) == 0;
+            RunAppExitCallbacks();
+            if (num)
+            {
+                jq();
+            }
+        }
+        catch (Exception ex)
+        {
+            // A failure during cleanup is reported together with the original exception instead of
+            // replacing it.
+            kr(innerException, ex);
+        }
+        catch
+        {
+            kr(innerException, (Exception)null);
+        }
+    }
+
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal unsafe static void InitializeModule(LanguageSupport* languageSupport)
+    {
+        bool flag = false;
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            SetHandleTarget((h*)languageSupport, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                // The increment sits in a finally inside a constrained region, so a thread abort
+                // cannot separate it from setting flag. flag then tells the handlers whether bx
+                // needs to be decremented again.
+                Interlocked.Increment(ref bx);
+                flag = true;
+            }
+            jn(languageSupport);
+        }
+        catch (Exception ex)
+        {
+            // Cleanup runs only if bx was incremented, so a failure before that point does not
+            // unbalance the count.
+            if (flag)
+            {
+                CleanupAfterFailure(languageSupport, ex);
+            }
+            // Reports the failure with the message last stored on the handle. That is the most
+            // recent SetHandleTarget text.
+            kp(GetHandleTarget((h*)languageSupport), ex);
+        }
+        catch
+        {
+            if (flag)
+            {
+                CleanupAfterFailure(languageSupport, null);
+            }
+            kp(GetHandleTarget((h*)languageSupport), (Exception)null);
+        }
+    }
+
+    internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* languageSupport)
+    {
+        AllocateHandle((h*)languageSupport);
+        return languageSupport;
+    }
+
+    internal unsafe static void DestroyLanguageSupport(LanguageSupport* languageSupport)
+    {
+        FreeHandle((h*)languageSupport);
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static h* AllocateHandle(h* handle)
+    {
+        // The GCHandle is created with no target and its IntPtr is stored in the first 4 bytes.
+        // The cast to int holds the value only while pointers are 32 bits. SetHandleTarget and
+        // GetHandleTarget read the same slot back.
+        IntPtr value = (IntPtr)GCHandle.Alloc(null);
+        *(int*)handle = (int)value;
+        return handle;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static void FreeHandle(h* handle)
+    {
+        // The handle must come from AllocateHandle and must not be freed twice. The slot is zeroed
+        // after the free so a stale value is not reused.
+        GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
+        gcHandle.Free();
+        *(int*)handle = 0;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static h* SetHandleTarget(h* handle, string value)
+    {
+        GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
+        gcHandle.Target = value;
+        return handle;
+    }
+
+    internal unsafe static string GetHandleTarget(h* handle)
+    {
+        GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
+        // The target is cast to string. Only strings are ever set through SetHandleTarget, and the
+        // cast throws if anything else is stored there.
+        return (string)gcHandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static ValueType GetDefaultDomainHandle()
+    {
+        // Null means no default-domain handle has been stored. Otherwise the stored pointer is
+        // turned back into a GCHandle and boxed.
+        if (defaultDomainHandle != null)
+        {
+            return (ValueType)GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle));
+        }
+        return null;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsDefaultDomainAvailable()
+    {
+        return ((byte)((kc() != null) ? 1 : 0)) != 0;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static void AddDefaultDomainReference()
+    {
+        if (!IsDefaultDomainAvailable())
+        {
+            // When no default domain is available, the handle is cleared and the count restarts at
+            // 0 before kb is called. The increment below then makes it 1.
+            object value = new object();
+            defaultDomainHandle = null;
+            kb(value);
+            defaultDomainRefCount = 0;
+        }
+
+        defaultDomainRefCount++;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool EnsureDefaultDomain()
+    {
+        AddDefaultDomainReference();
+        return IsDefaultDomainAvailable();
+    }
+
+    [DebuggerStepThrough]
+    internal static void ReleaseDefaultDomainReference()
+    {
+        // The count is decremented before the comparison. kd runs only on the transition to zero,
+        // and a call without a matching add drives the count negative.
+        if (--defaultDomainRefCount == 0)
+        {
+            kd();
+        }
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static int _initatexit_m()
+    {
+        bool flag = true;
+        int result = 0;
+        // Returns 1 only when the default domain is available. In that case the exit list is
+        // allocated.
+        if (EnsureDefaultDomain() == flag)
+        {
+            // 128 bytes give 32 slots of 4-byte function pointers, which matches the size of 32.
+            // The begin and end pointers start out equal, meaning the list is empty. Both are
+            // stored encoded.
+            IntPtr hGlobal = Marshal.AllocHGlobal(128);
+            cg = (delegate*<void>*)_encode_pointer(hGlobal.ToPointer());
+            ch = cg;
+            cf = 32u;
+            result = 1;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static int _initatexit_app_domain()
+    {
+        // Always returns 1. The list is allocated only when the default domain is available, so it
+        // stays unset otherwise.
+        if (EnsureDefaultDomain())
+        {
+            IntPtr hGlobal = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(hGlobal.ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        return 1;
+    }
+
+    [DebuggerStepThrough]
+    internal static ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(ThisModule).Module.ModuleHandle;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
+    {
+        // The pointer value is used as a metadata token of this module and narrowed to int. The
+        // result is the function pointer of the resolved method.
+        return (delegate*<void*>)GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
+    }
+
+    internal unsafe static int GetTextMetrics(HDC__* hdc, tagTEXTMETRICA* lptm)
+    {
+        return GetTextMetricsA(hdc, lptm);
+    }
+
+    internal unsafe static int DrawText(HDC__* hdc, sbyte* lpchText, int cchText, tagRECT* lprc, uint format)
+    {
+        return DrawTextA(hdc, lpchText, cchText, lprc, format);
+    }
+
+    /// <summary>
+    /// Return codes: -1 when the API version is below 258, 1 when the conductor version is
+    /// negative, 0 on success. nDriverVersion is set to 258 only on success and is left at 0
+    /// otherwise.
+    /// </summary>
+    internal unsafe static int QSC_GetVersions(int nApiSupportedVersion, int nConductorVersion, int* nDriverVersion)
+    {
+        *nDriverVersion = 0;
+        if (nApiSupportedVersion < 258)
+        {
+            return -1;
+        }
+        if (nConductorVersion < 0)
+        {
+            return 1;
+        }
+        *nDriverVersion = 258;
+        return 0;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_SetFirstDeviceIDs(s_QSC_ControlInstance* hControlInstance, e_QS_SiteType eSiteType, s_QS_SiteID* pSiteID, uint nDeviceTypes, e_QS_DeviceType* aeDeviceTypes, uint* anFirstDeviceIDs, uint nContextID)
+    {
+        // Accepts the first device IDs without storing them.
+        return e_QS_RESULT.QS_SUCCESS;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_SendCurrentStateToControl(s_QSC_ControlInstance* hControlInstance, s_QS_CurrentState* pState, uint nContextID)
+    {
+        return e_QS_RESULT.QS_NOT_IMPLEMENTED;
+    }
+
+    internal static e_QS_RESULT QSC_ChangeDeviceState()
+    {
+        return e_QS_RESULT.QS_NOT_IMPLEMENTED;
+    }
+
+    internal static e_QS_RESULT QSC_GotDeviceSetup()
+    {
+        return e_QS_RESULT.QS_NOT_IMPLEMENTED;
+    }
+
+    internal static e_QS_RESULT QSC_UpdateDeviceSetup()
+    {
+        return e_QS_RESULT.QS_NOT_IMPLEMENTED;
+    }
+
+    internal static e_QS_RESULT QSC_UpdateDeviceState()
+    {
+        return e_QS_RESULT.QS_NOT_IMPLEMENTED;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_ReceivedDataFromCommPort(s_QSC_ControlInstance* hControlInstance, byte* pBuffer, uint nBufferSize)
+    {
+        // Incoming port data is accepted and ignored.
+        return e_QS_RESULT.QS_SUCCESS;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_TimePassed(s_QSC_ControlInstance* hControlInstance)
+    {
+        s_QSC_ControlInstance* obj = hControlInstance;
+        // Hands the time tick to ProcessTimePassed and always reports success.
+        ProcessTimePassed(obj);
+        return e_QS_RESULT.QS_SUCCESS;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_UpdateDeviceList(s_QSC_ControlInstance* hControlInstance, e_QS_SiteType eTxType, s_QS_SiteID* pTxID, uint nDevices, s_QSC_DeviceState** apDeviceStates, uint nContextID)
+    {
+        // This driver always refuses device list updates.
+        return e_QS_RESULT.QS_FAILED;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_SetDevice(s_QSC_ControlInstance* hControlInstance, s_QS_DeviceAddress* pDevAddr, e_QS_RelayAction eAction, uint nMomentaryTime, uint nContextID)
+    {
+        // Device set requests always fail here.
+        return e_QS_RESULT.QS_FAILED;
+    }
+
+    /// <summary>
+    /// Returns a pointer to the first 0x7E byte in the buffer, or null. Null comes back when the
+    /// buffer pointer is null, the length is zero, no 0x7E is present, or too few bytes follow the
+    /// marker.
+    /// </summary>
+    internal unsafe static byte* Find0x7E(byte* pBuffer, uint nBufferLen)
+    {
+        if ((IntPtr)pBuffer != IntPtr.Zero && nBufferLen > 0)
+        {
+            uint num = nBufferLen;
+            byte* ptr;
+            // num counts the bytes from ptr to the end of the buffer, so it stays equal to
+            // nBufferLen minus the offset of ptr.
+            for (ptr = pBuffer; num > 0 && 0x7E != *ptr; ptr++)
+            {
+                num--;
+            }
+            if (num > 0)
+            {
+                // The two bytes after the marker are added as unsigned values. The match is kept
+                // only if the bytes left, counting the marker itself, are more than that sum.
+                // Example: 10 bytes left with 0x03 and 0x04 after the marker gives 10 > 7, so the
+                // pointer is returned. With 0x05 and 0x05 it gives 10 > 10, which is false, so the
+                // result is null.
+                if (num > *(byte*)((byte*)ptr + 1) + *(byte*)((byte*)ptr + 2))
+                {
+                    return ptr;
+                }
+                return null;
+            }
+            return null;
+        }
+        return null;
+    }
+
+    internal unsafe static void ProcessTimePassed(s_QSC_ControlInstance* pControl)
+    {
+    }
+
+    /// <summary>
+    /// Builds a SOAP 1.2 RemoveConfigResponse. relatedTo goes into wsa:RelatesTo and is written
+    /// even when null. The body element carries the schema namespace as a plain xmlns attribute.
+    /// </summary>
+    internal unsafe static void CreateXmlRemoveConfigResponse(s_QSC_ControlInstance* pControl, ref string packet, string relatedTo)
+    {
+        MemoryStream stream = new MemoryStream();
+        XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
+        writer.WriteStartDocument();
+        writer.WriteStartElement("soap", "Envelope", "http://www.w3.org/2003/05/soap-envelope");
+        writer.WriteStartElement("soap", "Header", "http://www.w3.org/2003/05/soap-envelope");
+        writer.WriteAttributeString("xmlns:wsa", "http://schemas.xmlsoap.org/ws/2004/08/addressing");
+        writer.WriteElementString("wsa:Action", "http://schema.partner.example/2008/OVID/VideoService/RemoveConfigResponse");
+        writer.WriteElementString("wsa:To", "http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous");
+        writer.WriteElementString("wsa:RelatesTo", relatedTo);
+        writer.WriteEndElement();
+        // soap:Body is passed as a literal qualified name, not as prefix plus namespace. It relies
+        // on the soap prefix declared on the envelope.
+        writer.WriteStartElement("soap:Body");
+        writer.WriteStartElement("RemoveConfigResponse");
+        writer.WriteAttributeString("xmlns", "http://schema.partner.example/2008/OVIDSchema");
+        writer.WriteEndElement();
+        writer.WriteEndElement();
+        writer.WriteEndElement();
+        writer.WriteEndDocument();
+        // The writer is flushed and closed before ToArray so that every buffered byte is in the
+        // stream.
+        writer.Flush();
+        writer.Close();
+        stream.Flush();
+        byte[] buffer = stream.ToArray();
+        uint num = (uint)buffer.Length;
+        sbyte* ptr = (sbyte*)QSSYS_AllocBasic(num);
+        if (ptr != null)
+        {
+            Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)num);
+        }
+        // Skips the first three bytes because a UTF-8 XmlTextWriter over a stream writes the
+        // byte-order mark first. The rest is turned into a string through the sbyte* constructor,
+        // which decodes with the system default ANSI code page, not UTF-8. The native buffer is
+        // freed right after, so the string must be built before QSSYS_FreeBasic.
+        packet = new string(ptr, 3, (int)num - 3);
+        QSSYS_FreeBasic(ptr);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool ValidateXml(s_QSC_ControlInstance* pControl, string @string)
+    {
+        // Always reports the XML as valid, so the validation-error branch in HandleXmlPacket is
+        // never taken.
+        bool result = true;
+        return result;
+    }
+
+    /// <summary>
+    /// Sends a SOAP fault with code "Sender" only when validation or HandleXML fails; on success
+    /// nothing is sent from here. The fault is sent through the same context handle before the
+    /// listener is restarted.
+    /// </summary>
+    internal unsafe static void HandleXmlPacket(s_QSC_ControlInstance* pControl, string soapData, string UserHostAddress, GCHandle Contexthandle)
+    {
+        HttpListener listener = null;
+        bool flag = false;
+        string text = null;
+        if (!ValidateXml(pControl, soapData))
+        {
+            flag = true;
+            text = "Error validate XML";
+        }
+        else if (!HandleXML(pControl, soapData, UserHostAddress, Contexthandle))
+        {
+            flag = true;
+            text = "Internal XML error";
+        }
+
+        if (flag)
+        {
+            string packet = null;
+            CreateXmlFaultMessage(pControl, ref packet, null, text, "Sender");
+            // Passes the request context across to SendPacket as the raw GCHandle pointer. The
+            // caller keeps ownership of the handle.
+            void* pData = GCHandle.ToIntPtr(Contexthandle).ToPointer();
+            SendPacket(ref packet, UserHostAddress, "fault", true, pData);
+            // Offset 684 of the control instance holds a GCHandle, stored as an int, whose target
+            // is the HttpListener. Zero means no listener is attached, and then only the fault is
+            // sent.
+            if (*(int*)((byte*)pControl + 684) != 0)
+            {
+                GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)pControl + 684)));
+                listener = (HttpListener)gCHandle.Target;
+                // After a fault reply, the listener is stopped and started again. Whatever was
+                // queued on it at that moment is dropped.
+                listener.Stop();
+                listener.Start();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Builds a SOAP 1.2 fault. value becomes the Code/Value and desc becomes the Reason/Text,
+    /// marked as English. RelatesTo is written only when relatedTo is not null.
+    /// </summary>
+    internal unsafe static void CreateXmlFaultMessage(s_QSC_ControlInstance* pControl, ref string packet, string relatedTo, string desc, string value)
+    {
+        MemoryStream stream = new MemoryStream();
+        XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
+        writer.WriteStartDocument();
+        writer.WriteStartElement("soap", "Envelope", "http://www.w3.org/2003/05/soap-envelope");
+        writer.WriteAttributeString("xmlns:ovid", "http://schema.partner.example/2008/OVIDSchema");
+        writer.WriteStartElement("soap", "Header", "http://www.w3.org/2003/05/soap-envelope");
+        writer.WriteAttributeString("xmlns:wsa", "http://schemas.xmlsoap.org/ws/2004/08/addressing");
+        writer.WriteElementString("wsa:Action", "http://schemas.xmlsoap.org/ws/2004/08/addressing/fault");
+        if (relatedTo != null)
+        {
+            writer.WriteElementString("wsa:RelatesTo", relatedTo);
+        }
+
+        writer.WriteElementString("wsa:To", "http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous");
+        writer.WriteEndElement();
+        writer.WriteStartElement("soap:Body");
+        writer.WriteStartElement("soap:Fault");
+        writer.WriteStartElement("soap:Code");
+        writer.WriteElementString("soap:Value", value);
+        writer.WriteEndElement();
+        writer.WriteStartElement("soap:Reason");
+        writer.WriteStartElement("soap:Text");
+        // The attribute is written with the text prefix before that prefix is declared on the same
+        // element.
+        writer.WriteAttributeString("text:lang", "en");
+        writer.WriteAttributeString("xmlns:text", "http://www.w3.org/XML/1998/namespace");
+        writer.WriteString(desc);
+        writer.WriteEndElement();
+        writer.WriteEndElement();
+        writer.WriteEndElement();
+        writer.WriteEndElement();
+        writer.WriteEndDocument();
+        writer.Flush();
+        writer.Close();
+        stream.Flush();
+        byte[] buffer = stream.ToArray();
+        uint num = (uint)buffer.Length;
+        sbyte* ptr = (sbyte*)QSSYS_AllocBasic(num);
+        if (ptr != null)
+        {
+            Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)num);
+        }
+        // Drops the three UTF-8 byte-order-mark bytes. The remaining bytes are decoded with the
+        // system default ANSI code page and copied into the string before the native buffer is
+        // freed.
+        packet = new string(ptr, 3, (int)num - 3);
+        QSSYS_FreeBasic(ptr);
+    }
+}
