@@ -38,16 +38,64 @@ internal partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+    internal unsafe static void* __onexitbegin_app_domain;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitend_app_domain;
+    internal unsafe static void* __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal unsafe static void* defaultDomainHandle;
 
     [FixedAddressValueType]
     internal static int defaultDomainRefCount;
+
+    [FixedAddressValueType]
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+
+    [FixedAddressValueType]
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+    [FixedAddressValueType]
+    internal static __enative_startup_state __native_startup_state;
+
+    // bu: the per-process part is started. bw: the native part is started. cb: this module started
+    // the native part and owes a _cexit at the end. bx counts the started domains.
+    [FixedAddressValueType]
+    internal static bool bu;
+
+    [FixedAddressValueType]
+    internal static bool bw;
+
+    [FixedAddressValueType]
+    internal static bool cb;
+
+    [FixedAddressValueType]
+    internal static int bx;
+
+    // The process exit list, kept as the app-domain list is: encoded begin and end, size in slots.
+    [FixedAddressValueType]
+    internal unsafe static void* cg;
+
+    [FixedAddressValueType]
+    internal unsafe static void* ch;
+
+    [FixedAddressValueType]
+    internal static uint cf;
+
+    unsafe static Module1()
+    {
+        // Starts the module before its first use; DomainUnload stops it when the program ends.
+        LanguageSupport languageSupport;
+        ConstructLanguageSupport(&languageSupport);
+        try
+        {
+            InitializeModule(&languageSupport);
+        }
+        finally
+        {
+            DestroyLanguageSupport(&languageSupport);
+        }
+    }
 
     [DllImport("VSMS_WrapperAdapter.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -74,10 +122,10 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void Sleep(uint p0);
 
-    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void kp(string p0, Exception p1);
+    public static void kp(string p0, Exception p1)
+    {
+        throw new InvalidOperationException(p0, p1);
+    }
 
     [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -89,15 +137,17 @@ internal partial class Module1
     [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     public static extern void kq();
 
-    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern void kr(Exception p0, Exception p1);
+    public static void kr(Exception p0, Exception p1)
+    {
+        // Either exception may be null; the thrown one carries those that are not.
+        throw new AggregateException(Array.FindAll(new Exception[] { p0, p1 }, e => e != null));
+    }
 
-    [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void ks(EventHandler p0);
+    public static void ks(EventHandler p0)
+    {
+        AppDomain.CurrentDomain.DomainUnload += p0;
+        AppDomain.CurrentDomain.ProcessExit += p0;
+    }
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
@@ -661,6 +711,55 @@ internal partial class Module1
         return (iw() && !bu) || (ix() && !bw && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool iw()
+    {
+        // This module has per-process start work: the process exit list.
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ix()
+    {
+        // This module has native start work.
+        return true;
+    }
+
+    [DebuggerStepThrough]
+    internal static void iz()
+    {
+        // Starts the process-wide parts once each: the native part first, then the per-process part.
+        if (ix() && !bw && __native_startup_state == __enative_startup_state.__uninitialized)
+        {
+            __native_startup_state = __enative_startup_state.__initialized;
+            bw = true;
+            cb = true;
+        }
+        if (iw() && !bu)
+        {
+            _initatexit_m();
+            bu = true;
+        }
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static void jn(LanguageSupport* languageSupport)
+    {
+        if (IsInitializationNeeded())
+        {
+            InitializeDefaultAppDomain(languageSupport);
+        }
+        _initatexit_app_domain();
+        // DomainUnload runs the exit callbacks only for a domain marked as initialised.
+        appDomainInitialized = 1;
+        RegisterUnloadEvents(languageSupport);
+    }
+
+    internal unsafe static void jq()
+    {
+        NativeExitCallback(null);
+    }
+
     internal static void ResetAppDomainInitialized()
     {
         appDomainInitialized = 0;
@@ -714,6 +813,38 @@ internal partial class Module1
     internal static void RunAppExitCallbacks()
     {
         _app_exit_callback();
+    }
+
+    internal unsafe static void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+    }
+
+    internal unsafe static void _exit_callback()
+    {
+        RunExitList(ref cg, ref ch, ref cf);
+    }
+
+    internal unsafe static void RunExitList(ref void* begin, ref void* end, ref uint size)
+    {
+        // A list that was never made stays null. Otherwise its functions run from last to first,
+        // the list is freed and the default-domain reference taken with it is dropped.
+        if (begin != null)
+        {
+            void** first = (void**)_decode_pointer(begin);
+            for (void** last = (void**)_decode_pointer(end); --last >= first;)
+            {
+                if (*last != null && *last != _encoded_null())
+                {
+                    ((delegate*<void>)_decode_pointer(*last))();
+                }
+            }
+            Marshal.FreeHGlobal(new IntPtr(first));
+            begin = null;
+            end = null;
+            size = 0u;
+            ReleaseDefaultDomainReference();
+        }
     }
 
     internal unsafe static int NativeExitCallback(void* cookie)
@@ -883,6 +1014,26 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
+    internal unsafe static void kb(object value)
+    {
+        defaultDomainHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    }
+
+    [DebuggerStepThrough]
+    internal static object kc()
+    {
+        ValueType handle = GetDefaultDomainHandle();
+        return (handle != null) ? ((GCHandle)handle).Target : null;
+    }
+
+    [DebuggerStepThrough]
+    internal unsafe static void kd()
+    {
+        GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle)).Free();
+        defaultDomainHandle = null;
+    }
+
+    [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsDefaultDomainAvailable()
     {
@@ -1041,6 +1192,31 @@ internal partial class Module1
         return e_QS_RESULT.QS_SUCCESS;
     }
 
+    /// <summary>
+    /// Makes a control instance whose HttpListener serves the given prefix. Offset 684 holds the
+    /// listener's GCHandle and offset 688 that of the pending BeginGetContext result.
+    /// </summary>
+    internal unsafe static s_QSC_ControlInstance* QSC_CreateControlInstance(string listenerPrefix)
+    {
+        s_QSC_ControlInstance* pControl = (s_QSC_ControlInstance*)QSSYS_AllocBasic(692u);
+        HttpListener listener = new HttpListener();
+        listener.Prefixes.Add(listenerPrefix);
+        listener.Start();
+        *(int*)((byte*)pControl + 684) = (int)GCHandle.ToIntPtr(GCHandle.Alloc(listener));
+        *(int*)((byte*)pControl + 688) = (int)GCHandle.ToIntPtr(GCHandle.Alloc(listener.BeginGetContext(null, null)));
+        return pControl;
+    }
+
+    internal unsafe static e_QS_RESULT QSC_DestroyControlInstance(s_QSC_ControlInstance* hControlInstance)
+    {
+        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)hControlInstance + 684)));
+        ((HttpListener)gCHandle.Target).Close();
+        gCHandle.Free();
+        GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)hControlInstance + 688))).Free();
+        QSSYS_FreeBasic(hControlInstance);
+        return e_QS_RESULT.QS_SUCCESS;
+    }
+
     internal unsafe static e_QS_RESULT QSC_TimePassed(s_QSC_ControlInstance* hControlInstance)
     {
         s_QSC_ControlInstance* obj = hControlInstance;
@@ -1098,6 +1274,24 @@ internal partial class Module1
 
     internal unsafe static void ProcessTimePassed(s_QSC_ControlInstance* pControl)
     {
+        // A tick serves the request that the pending BeginGetContext has received, if any, and
+        // keeps the next BeginGetContext in the same slot.
+        GCHandle resultHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)pControl + 688)));
+        IAsyncResult result = (IAsyncResult)resultHandle.Target;
+        if (result.IsCompleted)
+        {
+            HttpListener listener = (HttpListener)GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)pControl + 684))).Target;
+            HttpListenerContext context = listener.EndGetContext(result);
+            string soapData;
+            using (StreamReader reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
+            {
+                soapData = reader.ReadToEnd();
+            }
+            GCHandle contextHandle = GCHandle.Alloc(context);
+            HandleXmlPacket(pControl, soapData, context.Request.UserHostAddress, contextHandle);
+            contextHandle.Free();
+            resultHandle.Target = listener.BeginGetContext(null, null);
+        }
     }
 
     /// <summary>
@@ -1196,6 +1390,48 @@ internal partial class Module1
                 listener.Start();
             }
         }
+    }
+
+    /// <summary>
+    /// Answers a RemoveConfig request. False when the data is not well-formed XML or its
+    /// wsa:Action is another one; HandleXmlPacket then sends the fault.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool HandleXML(s_QSC_ControlInstance* pControl, string soapData, string UserHostAddress, GCHandle Contexthandle)
+    {
+        XmlDocument doc = new XmlDocument();
+        try
+        {
+            doc.LoadXml(soapData);
+        }
+        catch (XmlException)
+        {
+            return false;
+        }
+        XmlNodeList action = doc.GetElementsByTagName("Action", "http://schemas.xmlsoap.org/ws/2004/08/addressing");
+        if (action.Count == 0 || action.Item(0).InnerText != "http://schema.partner.example/2008/OVID/VideoService/RemoveConfig")
+        {
+            return false;
+        }
+        XmlNodeList messageID = doc.GetElementsByTagName("MessageID", "http://schemas.xmlsoap.org/ws/2004/08/addressing");
+        string packet = null;
+        CreateXmlRemoveConfigResponse(pControl, ref packet, (messageID.Count > 0) ? messageID.Item(0).InnerText : null);
+        SendPacket(ref packet, UserHostAddress, "RemoveConfigResponse", true, GCHandle.ToIntPtr(Contexthandle).ToPointer());
+        return true;
+    }
+
+    /// <summary>
+    /// Writes the packet as UTF-8 SOAP 1.2 in answer to the received request whose context
+    /// GCHandle pointer is pData, and closes that response.
+    /// </summary>
+    internal unsafe static void SendPacket(ref string packet, string UserHostAddress, string packetType, [MarshalAs(UnmanagedType.U1)] bool response, void* pData)
+    {
+        HttpListenerResponse httpResponse = ((HttpListenerContext)GCHandle.FromIntPtr(new IntPtr(pData)).Target).Response;
+        byte[] buffer = Encoding.UTF8.GetBytes(packet);
+        httpResponse.ContentType = "application/soap+xml; charset=utf-8";
+        httpResponse.ContentLength64 = buffer.Length;
+        httpResponse.OutputStream.Write(buffer, 0, buffer.Length);
+        httpResponse.Close();
     }
 
     /// <summary>
