@@ -834,7 +834,7 @@ internal partial class Module1
             void** first = (void**)_decode_pointer(begin);
             for (void** last = (void**)_decode_pointer(end); --last >= first;)
             {
-                if (*last != null && *last != _encoded_null())
+                if (*last != _encoded_null())
                 {
                     ((delegate*<void>)_decode_pointer(*last))();
                 }
