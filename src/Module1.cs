@@ -1254,7 +1254,8 @@ internal partial class Module1
             {
                 num--;
             }
-            if (num > 0)
+            // Two bytes must follow the marker for the sum below to be read inside the buffer.
+            if (num > 2)
             {
                 // The two bytes after the marker are added as unsigned values. The match is kept
                 // only if the bytes left, counting the marker itself, are more than that sum.
@@ -1332,10 +1333,9 @@ internal partial class Module1
             Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)num);
         }
         // Skips the first three bytes because a UTF-8 XmlTextWriter over a stream writes the
-        // byte-order mark first. The rest is turned into a string through the sbyte* constructor,
-        // which decodes with the system default ANSI code page, not UTF-8. The native buffer is
-        // freed right after, so the string must be built before QSSYS_FreeBasic.
-        packet = new string(ptr, 3, (int)num - 3);
+        // byte-order mark first. The rest is decoded as UTF-8, the encoding it was written in. The
+        // native buffer is freed right after, so the string must be built before QSSYS_FreeBasic.
+        packet = new string(ptr, 3, (int)num - 3, Encoding.UTF8);
         QSSYS_FreeBasic(ptr);
     }
 
@@ -1462,10 +1462,8 @@ internal partial class Module1
         writer.WriteEndElement();
         writer.WriteStartElement("soap:Reason");
         writer.WriteStartElement("soap:Text");
-        // The attribute is written with the text prefix before that prefix is declared on the same
-        // element.
-        writer.WriteAttributeString("text:lang", "en");
-        writer.WriteAttributeString("xmlns:text", "http://www.w3.org/XML/1998/namespace");
+        // xml:lang needs no declaration: the xml prefix is bound to its namespace by definition.
+        writer.WriteAttributeString("xml:lang", "en");
         writer.WriteString(desc);
         writer.WriteEndElement();
         writer.WriteEndElement();
@@ -1482,10 +1480,9 @@ internal partial class Module1
         {
             Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)num);
         }
-        // Drops the three UTF-8 byte-order-mark bytes. The remaining bytes are decoded with the
-        // system default ANSI code page and copied into the string before the native buffer is
-        // freed.
-        packet = new string(ptr, 3, (int)num - 3);
+        // Drops the three UTF-8 byte-order-mark bytes. The remaining bytes are decoded as UTF-8 and
+        // copied into the string before the native buffer is freed.
+        packet = new string(ptr, 3, (int)num - 3, Encoding.UTF8);
         QSSYS_FreeBasic(ptr);
     }
 }

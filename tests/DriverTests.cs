@@ -62,11 +62,14 @@ public unsafe class DriverTests
     [Fact]
     public void FrameMarkerIsFoundOnlyWithEnoughBytesAfterIt()
     {
-        byte[] frame = { 1, 2, 0x7E, 3, 4, 0, 0, 0, 0, 0, 0, 0 };
+        byte[] frame = { 1, 2, 0x7E, 3, 4, 0, 0, 0x7E, 0, 0, 0, 0 };
         fixed (byte* buffer = frame)
         {
             Assert.True(Module1.Find0x7E(buffer, 12) == buffer + 2);
             Assert.True(Module1.Find0x7E(buffer, 2) == null);
+            // A marker that is the last or second-to-last byte has too few bytes after it.
+            Assert.True(Module1.Find0x7E(buffer + 5, 3) == null);
+            Assert.True(Module1.Find0x7E(buffer + 5, 4) == null);
             frame[3] = 5;
             frame[4] = 5;
             Assert.True(Module1.Find0x7E(buffer, 12) == null);

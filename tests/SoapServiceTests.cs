@@ -69,6 +69,7 @@ public unsafe class SoapServiceTests
         doc.LoadXml(packet);
         Assert.Equal("Receiver", Text(doc, "Value", "http://www.w3.org/2003/05/soap-envelope"));
         Assert.Equal("why", Text(doc, "Text", "http://www.w3.org/2003/05/soap-envelope"));
+        Assert.Equal("en", ((XmlElement)doc.GetElementsByTagName("Text", "http://www.w3.org/2003/05/soap-envelope").Item(0)).GetAttribute("xml:lang"));
         Assert.Null(Text(doc, "RelatesTo", Addressing));
         Module1.CreateXmlFaultMessage(null, ref packet, "urn:uuid:7", "why", "Receiver");
         doc.LoadXml(packet);
