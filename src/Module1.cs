@@ -9,7 +9,7 @@ using System.Security;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -58,29 +58,28 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static __enative_startup_state __native_startup_state;
 
-    // bu: the per-process part is started. bw: the native part is started. cb: this module started
-    // the native part and owes a _cexit at the end. bx counts the started domains.
+    // cexitOwed: this module started the native part and owes a _cexit at the end.
     [FixedAddressValueType]
-    internal static bool bu;
+    internal static bool perProcessInitialized;
 
     [FixedAddressValueType]
-    internal static bool bw;
+    internal static bool nativeInitialized;
 
     [FixedAddressValueType]
-    internal static bool cb;
+    internal static bool cexitOwed;
 
     [FixedAddressValueType]
-    internal static int bx;
+    internal static int initializedDomainCount;
 
     // The process exit list, kept as the app-domain list is: encoded begin and end, size in slots.
     [FixedAddressValueType]
-    internal unsafe static void* cg;
+    internal unsafe static void* __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal unsafe static void* ch;
+    internal unsafe static void* __onexitend_m;
 
     [FixedAddressValueType]
-    internal static uint cf;
+    internal static uint __exit_list_size;
 
     unsafe static Module1()
     {
@@ -122,31 +121,31 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void Sleep(uint p0);
 
-    public static void kp(string p0, Exception p1)
+    public static void ThrowModuleLoadException(string message, Exception innerException)
     {
-        throw new InvalidOperationException(p0, p1);
+        throw new InvalidOperationException(message, innerException);
     }
 
     [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void kp(string p0);
+    public static extern void ThrowModuleLoadException(string p0);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     public static extern void kq();
 
-    public static void kr(Exception p0, Exception p1)
+    public static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
         // Either exception may be null; the thrown one carries those that are not.
-        throw new AggregateException(Array.FindAll(new Exception[] { p0, p1 }, e => e != null));
+        throw new AggregateException(Array.FindAll(new Exception[] { innerException, nestedException }, e => e != null));
     }
 
-    public static void ks(EventHandler p0)
+    public static void AddUnloadHandler(EventHandler handler)
     {
-        AppDomain.CurrentDomain.DomainUnload += p0;
-        AppDomain.CurrentDomain.ProcessExit += p0;
+        AppDomain.CurrentDomain.DomainUnload += handler;
+        AppDomain.CurrentDomain.ProcessExit += handler;
     }
 
     [SuppressUnmanagedCodeSecurity]
@@ -706,44 +705,45 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInitializationNeeded()
     {
-        // Initialisation is needed if the first check holds and bu is clear. It is also needed if
-        // the second check holds, bw is clear and native startup is still uninitialised.
-        return (iw() && !bu) || (ix() && !bw && __native_startup_state == __enative_startup_state.__uninitialized);
+        // Initialisation is needed if the first check holds and perProcessInitialized is clear. It is
+        // also needed if the second check holds, nativeInitialized is clear and native startup is
+        // still uninitialised.
+        return (HasPerProcessInitialization() && !perProcessInitialized) || (HasNativeInitialization() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool iw()
+    internal static bool HasPerProcessInitialization()
     {
         // This module has per-process start work: the process exit list.
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ix()
+    internal static bool HasNativeInitialization()
     {
         // This module has native start work.
         return true;
     }
 
     [DebuggerStepThrough]
-    internal static void iz()
+    internal static void InitializeProcess()
     {
         // Starts the process-wide parts once each: the native part first, then the per-process part.
-        if (ix() && !bw && __native_startup_state == __enative_startup_state.__uninitialized)
+        if (HasNativeInitialization() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized)
         {
             __native_startup_state = __enative_startup_state.__initialized;
-            bw = true;
-            cb = true;
+            nativeInitialized = true;
+            cexitOwed = true;
         }
-        if (iw() && !bu)
+        if (HasPerProcessInitialization() && !perProcessInitialized)
         {
             _initatexit_m();
-            bu = true;
+            perProcessInitialized = true;
         }
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void jn(LanguageSupport* languageSupport)
+    internal unsafe static void InitializeAppDomain(LanguageSupport* languageSupport)
     {
         if (IsInitializationNeeded())
         {
@@ -755,7 +755,7 @@ internal partial class Module1
         RegisterUnloadEvents(languageSupport);
     }
 
-    internal unsafe static void jq()
+    internal unsafe static void UninitializeProcess()
     {
         NativeExitCallback(null);
     }
@@ -799,15 +799,15 @@ internal partial class Module1
     {
         // The message stored on the handle is the text that InitializeModule reports if a later
         // step fails.
-        SetHandleTarget((h*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        iz();
+        SetHandleTarget((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializeProcess();
     }
 
     [DebuggerStepThrough]
     internal unsafe static void RegisterUnloadEvents(LanguageSupport* languageSupport)
     {
-        SetHandleTarget((h*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
-        ks(new EventHandler(DomainUnload));
+        SetHandleTarget((HandleSlot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+        AddUnloadHandler(new EventHandler(DomainUnload));
     }
 
     internal static void RunAppExitCallbacks()
@@ -822,7 +822,7 @@ internal partial class Module1
 
     internal unsafe static void _exit_callback()
     {
-        RunExitList(ref cg, ref ch, ref cf);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
     }
 
     internal unsafe static void RunExitList(ref void* begin, ref void* end, ref uint size)
@@ -850,16 +850,17 @@ internal partial class Module1
     internal unsafe static int NativeExitCallback(void* cookie)
     {
         // The exit callbacks run first, then the flags are cleared. _cexit runs and the startup
-        // state is reset only when cb is set, so this happens at most once per cb cycle.
+        // state is reset only when cexitOwed is set, so this happens at most once per cexitOwed
+        // cycle.
         _exit_callback();
-        bu = false;
-        if (cb)
+        perProcessInitialized = false;
+        if (cexitOwed)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cb = false;
+            cexitOwed = false;
         }
-        bw = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -871,13 +872,13 @@ internal partial class Module1
         // callbacks. Later events see domainUnloaded already set to 1.
         if (appDomainInitialized != 0 && Interlocked.Exchange(ref domainUnloaded, 1) == 0)
         {
-            // The decrement is taken before the callbacks run. jq runs only for the caller that
-            // brings bx to zero.
-            bool num = Interlocked.Decrement(ref bx) == 0;
+            // The decrement is taken before the callbacks run. UninitializeProcess runs only for the
+            // caller that brings initializedDomainCount to zero.
+            bool num = Interlocked.Decrement(ref initializedDomainCount) == 0;
             _app_exit_callback();
             if (num)
             {
-                jq();
+                UninitializeProcess();
             }
         }
     }
@@ -888,23 +889,24 @@ internal partial class Module1
     {
         try
         {
-            // Undoes the increment made in InitializeModule. The last reference also runs jq.
-            bool num = Interlocked.Decrement(ref bx) == 0;
+            // Undoes the increment made in InitializeModule. The last reference also runs
+            // UninitializeProcess.
+            bool num = Interlocked.Decrement(ref initializedDomainCount) == 0;
             RunAppExitCallbacks();
             if (num)
             {
-                jq();
+                UninitializeProcess();
             }
         }
         catch (Exception ex)
         {
             // A failure during cleanup is reported together with the original exception instead of
             // replacing it.
-            kr(innerException, ex);
+            ThrowNestedModuleLoadException(innerException, ex);
         }
         catch
         {
-            kr(innerException, (Exception)null);
+            ThrowNestedModuleLoadException(innerException, (Exception)null);
         }
     }
 
@@ -916,7 +918,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleTarget((h*)languageSupport, "The C++ module failed to load.\n");
+            SetHandleTarget((HandleSlot*)languageSupport, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -924,24 +926,24 @@ internal partial class Module1
             finally
             {
                 // The increment sits in a finally inside a constrained region, so a thread abort
-                // cannot separate it from setting flag. flag then tells the handlers whether bx
-                // needs to be decremented again.
-                Interlocked.Increment(ref bx);
+                // cannot separate it from setting flag. flag then tells the handlers whether
+                // initializedDomainCount needs to be decremented again.
+                Interlocked.Increment(ref initializedDomainCount);
                 flag = true;
             }
-            jn(languageSupport);
+            InitializeAppDomain(languageSupport);
         }
         catch (Exception ex)
         {
-            // Cleanup runs only if bx was incremented, so a failure before that point does not
-            // unbalance the count.
+            // Cleanup runs only if initializedDomainCount was incremented, so a failure before that
+            // point does not unbalance the count.
             if (flag)
             {
                 CleanupAfterFailure(languageSupport, ex);
             }
             // Reports the failure with the message last stored on the handle. That is the most
             // recent SetHandleTarget text.
-            kp(GetHandleTarget((h*)languageSupport), ex);
+            ThrowModuleLoadException(GetHandleTarget((HandleSlot*)languageSupport), ex);
         }
         catch
         {
@@ -949,23 +951,23 @@ internal partial class Module1
             {
                 CleanupAfterFailure(languageSupport, null);
             }
-            kp(GetHandleTarget((h*)languageSupport), (Exception)null);
+            ThrowModuleLoadException(GetHandleTarget((HandleSlot*)languageSupport), (Exception)null);
         }
     }
 
     internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* languageSupport)
     {
-        AllocateHandle((h*)languageSupport);
+        AllocateHandle((HandleSlot*)languageSupport);
         return languageSupport;
     }
 
     internal unsafe static void DestroyLanguageSupport(LanguageSupport* languageSupport)
     {
-        FreeHandle((h*)languageSupport);
+        FreeHandle((HandleSlot*)languageSupport);
     }
 
     [DebuggerStepThrough]
-    internal unsafe static h* AllocateHandle(h* handle)
+    internal unsafe static HandleSlot* AllocateHandle(HandleSlot* handle)
     {
         // The GCHandle is created with no target and its IntPtr is stored in the first 4 bytes.
         // The cast to int holds the value only while pointers are 32 bits. SetHandleTarget and
@@ -976,7 +978,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void FreeHandle(h* handle)
+    internal unsafe static void FreeHandle(HandleSlot* handle)
     {
         // The handle must come from AllocateHandle and must not be freed twice. The slot is zeroed
         // after the free so a stale value is not reused.
@@ -986,14 +988,14 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal unsafe static h* SetHandleTarget(h* handle, string value)
+    internal unsafe static HandleSlot* SetHandleTarget(HandleSlot* handle, string value)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
         gcHandle.Target = value;
         return handle;
     }
 
-    internal unsafe static string GetHandleTarget(h* handle)
+    internal unsafe static string GetHandleTarget(HandleSlot* handle)
     {
         GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
         // The target is cast to string. Only strings are ever set through SetHandleTarget, and the
@@ -1014,20 +1016,20 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void kb(object value)
+    internal unsafe static void AllocateDefaultDomainHandle(object value)
     {
         defaultDomainHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     [DebuggerStepThrough]
-    internal static object kc()
+    internal static object GetDefaultDomainTarget()
     {
         ValueType handle = GetDefaultDomainHandle();
         return (handle != null) ? ((GCHandle)handle).Target : null;
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void kd()
+    internal unsafe static void FreeDefaultDomainHandle()
     {
         GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle)).Free();
         defaultDomainHandle = null;
@@ -1037,7 +1039,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsDefaultDomainAvailable()
     {
-        return ((byte)((kc() != null) ? 1 : 0)) != 0;
+        return ((byte)((GetDefaultDomainTarget() != null) ? 1 : 0)) != 0;
     }
 
     [DebuggerStepThrough]
@@ -1045,11 +1047,11 @@ internal partial class Module1
     {
         if (!IsDefaultDomainAvailable())
         {
-            // When no default domain is available, the handle is cleared and the count restarts at
-            // 0 before kb is called. The increment below then makes it 1.
+            // When no default domain is available, the handle is cleared, a new one is allocated and
+            // the count restarts at 0. The increment below then makes it 1.
             object value = new object();
             defaultDomainHandle = null;
-            kb(value);
+            AllocateDefaultDomainHandle(value);
             defaultDomainRefCount = 0;
         }
 
@@ -1067,11 +1069,11 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void ReleaseDefaultDomainReference()
     {
-        // The count is decremented before the comparison. kd runs only on the transition to zero,
-        // and a call without a matching add drives the count negative.
+        // The count is decremented before the comparison. FreeDefaultDomainHandle runs only on the
+        // transition to zero, and a call without a matching add drives the count negative.
         if (--defaultDomainRefCount == 0)
         {
-            kd();
+            FreeDefaultDomainHandle();
         }
     }
 
@@ -1088,9 +1090,9 @@ internal partial class Module1
             // The begin and end pointers start out equal, meaning the list is empty. Both are
             // stored encoded.
             IntPtr hGlobal = Marshal.AllocHGlobal(128);
-            cg = (delegate*<void>*)_encode_pointer(hGlobal.ToPointer());
-            ch = cg;
-            cf = 32u;
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(hGlobal.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;

@@ -1,9 +1,9 @@
 using System.Runtime.InteropServices;
 
-namespace b
+namespace CrtImplementationDetails
 {
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct h
+    internal struct HandleSlot
     {
     }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using b;
+using CrtImplementationDetails;
 using Xunit;
 
 public unsafe class ModuleTests
@@ -21,9 +21,9 @@ public unsafe class ModuleTests
     public void ModuleStartsBeforeUseAndDomainUnloadStopsItOnce()
     {
         RuntimeHelpers.RunClassConstructor(typeof(Module1).TypeHandle);
-        Assert.True(Module1.cg != null && Module1.__onexitbegin_app_domain != null);
-        Assert.Equal(1, Module1.bx);
-        Assert.True(Module1.bu && Module1.bw && Module1.cb);
+        Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitbegin_app_domain != null);
+        Assert.Equal(1, Module1.initializedDomainCount);
+        Assert.True(Module1.perProcessInitialized && Module1.nativeInitialized && Module1.cexitOwed);
         Assert.Equal(__enative_startup_state.__initialized, Module1.__native_startup_state);
         Assert.Equal(2, Module1.defaultDomainRefCount);
 
@@ -36,9 +36,9 @@ public unsafe class ModuleTests
         {
             Module1.DomainUnload(null, EventArgs.Empty);
             Assert.Equal("first second ", calls);
-            Assert.True(Module1.cg == null && Module1.ch == null && Module1.__onexitbegin_app_domain == null && Module1.__onexitend_app_domain == null);
-            Assert.Equal(0, Module1.bx);
-            Assert.False(Module1.bu || Module1.bw || Module1.cb);
+            Assert.True(Module1.__onexitbegin_m == null && Module1.__onexitend_m == null && Module1.__onexitbegin_app_domain == null && Module1.__onexitend_app_domain == null);
+            Assert.Equal(0, Module1.initializedDomainCount);
+            Assert.False(Module1.perProcessInitialized || Module1.nativeInitialized || Module1.cexitOwed);
             Assert.Equal(__enative_startup_state.__uninitialized, Module1.__native_startup_state);
             Assert.Equal(0, Module1.defaultDomainRefCount);
             Assert.True(Module1.defaultDomainHandle == null);
@@ -48,7 +48,7 @@ public unsafe class ModuleTests
     [Fact]
     public void LoadAndInitializationChecksFollowTheirFlags()
     {
-        bool bu = Module1.bu, bw = Module1.bw;
+        bool perProcess = Module1.perProcessInitialized, native = Module1.nativeInitialized;
         __enative_startup_state state = Module1.__native_startup_state;
         try
         {
@@ -63,13 +63,13 @@ public unsafe class ModuleTests
             Module1.__native_vcclrit_reason = 1u;
             Assert.True(Module1.IsModuleLoadAllowed());
 
-            Module1.bu = true;
-            Module1.bw = true;
+            Module1.perProcessInitialized = true;
+            Module1.nativeInitialized = true;
             Assert.False(Module1.IsInitializationNeeded());
-            Module1.bu = false;
+            Module1.perProcessInitialized = false;
             Assert.True(Module1.IsInitializationNeeded());
-            Module1.bu = true;
-            Module1.bw = false;
+            Module1.perProcessInitialized = true;
+            Module1.nativeInitialized = false;
             Module1.__native_startup_state = __enative_startup_state.__initialized;
             Assert.False(Module1.IsInitializationNeeded());
             Module1.__native_startup_state = __enative_startup_state.__uninitialized;
@@ -79,8 +79,8 @@ public unsafe class ModuleTests
         {
             Module1.__native_dllmain_reason = uint.MaxValue;
             Module1.__native_vcclrit_reason = uint.MaxValue;
-            Module1.bu = bu;
-            Module1.bw = bw;
+            Module1.perProcessInitialized = perProcess;
+            Module1.nativeInitialized = native;
             Module1.__native_startup_state = state;
         }
     }
@@ -90,8 +90,8 @@ public unsafe class ModuleTests
     {
         LanguageSupport languageSupport;
         Module1.ConstructLanguageSupport(&languageSupport);
-        Module1.SetHandleTarget((h*)&languageSupport, "step failed");
-        Assert.Equal("step failed", Module1.GetHandleTarget((h*)&languageSupport));
+        Module1.SetHandleTarget((HandleSlot*)&languageSupport, "step failed");
+        Assert.Equal("step failed", Module1.GetHandleTarget((HandleSlot*)&languageSupport));
         Module1.DestroyLanguageSupport(&languageSupport);
         Assert.Equal(0, *(int*)&languageSupport);
     }
