@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -15,10 +16,22 @@ public unsafe class SoapServiceTests
             + "<soap:Body/></soap:Envelope>";
     }
 
+    // Sends each request on a connection of its own: the listener's restart after a fault ends
+    // the open ones.
+    private class Client : WebClient
+    {
+        protected override WebRequest GetWebRequest(Uri address)
+        {
+            HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
+            request.KeepAlive = false;
+            return request;
+        }
+    }
+
     // Posts the body and gives the host's time ticks until the answer is back.
     private static XmlDocument Exchange(s_QSC_ControlInstance* control, string prefix, string body)
     {
-        Task<string> reply = new WebClient().UploadStringTaskAsync(prefix, body);
+        Task<string> reply = new Client().UploadStringTaskAsync(prefix, body);
         for (int i = 0; i < 200 && !reply.Wait(25); i++)
         {
             Module1.QSC_TimePassed(control);
