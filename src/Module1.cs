@@ -906,7 +906,7 @@ internal partial class Module1
         }
         catch
         {
-            ThrowNestedModuleLoadException(innerException, (Exception)null);
+            ThrowNestedModuleLoadException(innerException, null);
         }
     }
 
@@ -951,7 +951,7 @@ internal partial class Module1
             {
                 CleanupAfterFailure(languageSupport, null);
             }
-            ThrowModuleLoadException(GetHandleTarget((HandleSlot*)languageSupport), (Exception)null);
+            ThrowModuleLoadException(GetHandleTarget((HandleSlot*)languageSupport), null);
         }
     }
 
@@ -1010,7 +1010,7 @@ internal partial class Module1
         // turned back into a GCHandle and boxed.
         if (defaultDomainHandle != null)
         {
-            return (ValueType)GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle));
+            return GCHandle.FromIntPtr(new IntPtr(defaultDomainHandle));
         }
         return null;
     }
@@ -1039,7 +1039,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsDefaultDomainAvailable()
     {
-        return ((byte)((GetDefaultDomainTarget() != null) ? 1 : 0)) != 0;
+        return GetDefaultDomainTarget() != null;
     }
 
     [DebuggerStepThrough]
@@ -1049,9 +1049,8 @@ internal partial class Module1
         {
             // When no default domain is available, the handle is cleared, a new one is allocated and
             // the count restarts at 0. The increment below then makes it 1.
-            object value = new object();
             defaultDomainHandle = null;
-            AllocateDefaultDomainHandle(value);
+            AllocateDefaultDomainHandle(new object());
             defaultDomainRefCount = 0;
         }
 
@@ -1080,17 +1079,16 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
         // Returns 1 only when the default domain is available. In that case the exit list is
         // allocated.
-        if (EnsureDefaultDomain() == flag)
+        if (EnsureDefaultDomain())
         {
             // 128 bytes give 32 slots of 4-byte function pointers, which matches the size of 32.
             // The begin and end pointers start out equal, meaning the list is empty. Both are
             // stored encoded.
             IntPtr hGlobal = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)_encode_pointer(hGlobal.ToPointer());
+            __onexitbegin_m = _encode_pointer(hGlobal.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32u;
             result = 1;
@@ -1106,7 +1104,7 @@ internal partial class Module1
         if (EnsureDefaultDomain())
         {
             IntPtr hGlobal = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(hGlobal.ToPointer());
+            __onexitbegin_app_domain = _encode_pointer(hGlobal.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
@@ -1221,9 +1219,8 @@ internal partial class Module1
 
     internal unsafe static e_QS_RESULT QSC_TimePassed(s_QSC_ControlInstance* hControlInstance)
     {
-        s_QSC_ControlInstance* obj = hControlInstance;
         // Hands the time tick to ProcessTimePassed and always reports success.
-        ProcessTimePassed(obj);
+        ProcessTimePassed(hControlInstance);
         return e_QS_RESULT.QS_SUCCESS;
     }
 
@@ -1246,7 +1243,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static byte* Find0x7E(byte* pBuffer, uint nBufferLen)
     {
-        if ((IntPtr)pBuffer != IntPtr.Zero && nBufferLen > 0)
+        if (pBuffer != null && nBufferLen > 0)
         {
             uint num = nBufferLen;
             byte* ptr;
@@ -1264,7 +1261,7 @@ internal partial class Module1
                 // Example: 10 bytes left with 0x03 and 0x04 after the marker gives 10 > 7, so the
                 // pointer is returned. With 0x05 and 0x05 it gives 10 > 10, which is false, so the
                 // result is null.
-                if (num > *(byte*)((byte*)ptr + 1) + *(byte*)((byte*)ptr + 2))
+                if (num > *(ptr + 1) + *(ptr + 2))
                 {
                     return ptr;
                 }
@@ -1346,8 +1343,7 @@ internal partial class Module1
     {
         // Always reports the XML as valid, so the validation-error branch in HandleXmlPacket is
         // never taken.
-        bool result = true;
-        return result;
+        return true;
     }
 
     /// <summary>
@@ -1357,7 +1353,6 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void HandleXmlPacket(s_QSC_ControlInstance* pControl, string soapData, string UserHostAddress, GCHandle Contexthandle)
     {
-        HttpListener listener = null;
         bool flag = false;
         string text = null;
         if (!ValidateXml(pControl, soapData))
@@ -1385,7 +1380,7 @@ internal partial class Module1
             if (*(int*)((byte*)pControl + 684) != 0)
             {
                 GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)pControl + 684)));
-                listener = (HttpListener)gCHandle.Target;
+                HttpListener listener = (HttpListener)gCHandle.Target;
                 // After a fault reply, the listener is stopped and started again. Whatever was
                 // queued on it at that moment is dropped.
                 listener.Stop();
