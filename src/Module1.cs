@@ -536,8 +536,8 @@ internal partial class Module1
         {
             // InnerXml is used rather than InnerText, so any child markup or entity text reaches
             // Convert as written. The cast to int keeps only the low 32 bits of the value.
-            string innerText = elementsByTagName.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 4) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 4598036);
+            string innerXml = elementsByTagName.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 4) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 4598036);
         }
         else
         {
@@ -546,8 +546,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName2;
         if ((elementsByTagName2 = Doc.GetElementsByTagName("FrameEdgeShadowExternal")).Count > 0)
         {
-            string innerText = elementsByTagName2.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 8) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 5265995);
+            string innerXml = elementsByTagName2.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 8) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 5265995);
         }
         else
         {
@@ -556,8 +556,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName3;
         if ((elementsByTagName3 = Doc.GetElementsByTagName("FrameEdgeLightExternal")).Count > 0)
         {
-            string innerText = elementsByTagName3.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 12) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 8425856);
+            string innerXml = elementsByTagName3.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 12) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 8425856);
         }
         else
         {
@@ -566,8 +566,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName4;
         if ((elementsByTagName4 = Doc.GetElementsByTagName("ButtonUpBackground")).Count > 0)
         {
-            string innerText = elementsByTagName4.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 16) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 5718581);
+            string innerXml = elementsByTagName4.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 16) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 5718581);
         }
         else
         {
@@ -576,8 +576,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName5;
         if ((elementsByTagName5 = Doc.GetElementsByTagName("BtClrTextUp")).Count > 0)
         {
-            string innerText = elementsByTagName5.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 28) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12961221);
+            string innerXml = elementsByTagName5.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 28) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12961221);
         }
         else
         {
@@ -586,8 +586,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName6;
         if ((elementsByTagName6 = Doc.GetElementsByTagName("BtUp3DShadow")).Count > 0)
         {
-            string innerText = elementsByTagName6.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 24) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1322260);
+            string innerXml = elementsByTagName6.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 24) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1322260);
         }
         else
         {
@@ -596,8 +596,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName7;
         if ((elementsByTagName7 = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
         {
-            string innerText = elementsByTagName7.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 40) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12632256);
+            string innerXml = elementsByTagName7.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 40) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12632256);
         }
         else
         {
@@ -606,8 +606,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName8;
         if ((elementsByTagName8 = Doc.GetElementsByTagName("ButtonDownBackground")).Count > 0)
         {
-            string innerText = elementsByTagName8.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 32) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 5718581);
+            string innerXml = elementsByTagName8.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 32) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 5718581);
         }
         else
         {
@@ -616,8 +616,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName9;
         if ((elementsByTagName9 = Doc.GetElementsByTagName("BtClrTextDown")).Count > 0)
         {
-            string innerText = elementsByTagName9.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 44) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1166530);
+            string innerXml = elementsByTagName9.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 44) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1166530);
         }
         else
         {
@@ -626,8 +626,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName10;
         if ((elementsByTagName10 = Doc.GetElementsByTagName("BtDown3DShadow")).Count > 0)
         {
-            string innerText = elementsByTagName10.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 36) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12632256);
+            string innerXml = elementsByTagName10.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 36) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12632256);
         }
         else
         {
@@ -636,8 +636,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName11;
         if ((elementsByTagName11 = Doc.GetElementsByTagName("BtUp3DLight")).Count > 0)
         {
-            string innerText = elementsByTagName11.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 20) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 12632256);
+            string innerXml = elementsByTagName11.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 20) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12632256);
         }
         else
         {
@@ -648,8 +648,8 @@ internal partial class Module1
         // element is missing or empty the final value is 1322260, not 12632256.
         if ((elementsByTagName12 = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
         {
-            string innerText = elementsByTagName12.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 40) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1322260);
+            string innerXml = elementsByTagName12.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 40) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1322260);
         }
         else
         {
@@ -660,8 +660,8 @@ internal partial class Module1
         // parsed the same way as the colours.
         if ((elementsByTagName13 = Doc.GetElementsByTagName("DialogEdgeSize")).Count > 0)
         {
-            string innerText = elementsByTagName13.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 48) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 3);
+            string innerXml = elementsByTagName13.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 48) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 3);
         }
         else
         {
@@ -670,8 +670,8 @@ internal partial class Module1
         XmlNodeList elementsByTagName14;
         if ((elementsByTagName14 = Doc.GetElementsByTagName("ButtonEdgeSize")).Count > 0)
         {
-            string innerText = elementsByTagName14.Item(0).InnerXml;
-            *(int*)((byte*)sColorInformation + 52) = ((innerText != "") ? ((int)Convert.ToUInt64(innerText)) : 1);
+            string innerXml = elementsByTagName14.Item(0).InnerXml;
+            *(int*)((byte*)sColorInformation + 52) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1);
         }
         else
         {
@@ -874,9 +874,9 @@ internal partial class Module1
         {
             // The decrement is taken before the callbacks run. UninitializeProcess runs only for the
             // caller that brings initializedDomainCount to zero.
-            bool num = Interlocked.Decrement(ref initializedDomainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
             _app_exit_callback();
-            if (num)
+            if (lastDomain)
             {
                 UninitializeProcess();
             }
@@ -891,9 +891,9 @@ internal partial class Module1
         {
             // Undoes the increment made in InitializeModule. The last reference also runs
             // UninitializeProcess.
-            bool num = Interlocked.Decrement(ref initializedDomainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
             RunAppExitCallbacks();
-            if (num)
+            if (lastDomain)
             {
                 UninitializeProcess();
             }
@@ -914,7 +914,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     internal unsafe static void InitializeModule(LanguageSupport* languageSupport)
     {
-        bool flag = false;
+        bool incremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -926,10 +926,10 @@ internal partial class Module1
             finally
             {
                 // The increment sits in a finally inside a constrained region, so a thread abort
-                // cannot separate it from setting flag. flag then tells the handlers whether
-                // initializedDomainCount needs to be decremented again.
+                // cannot separate it from setting incremented, which then tells the handlers
+                // whether initializedDomainCount needs to be decremented again.
                 Interlocked.Increment(ref initializedDomainCount);
-                flag = true;
+                incremented = true;
             }
             InitializeAppDomain(languageSupport);
         }
@@ -937,7 +937,7 @@ internal partial class Module1
         {
             // Cleanup runs only if initializedDomainCount was incremented, so a failure before that
             // point does not unbalance the count.
-            if (flag)
+            if (incremented)
             {
                 CleanupAfterFailure(languageSupport, ex);
             }
@@ -947,7 +947,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (incremented)
             {
                 CleanupAfterFailure(languageSupport, null);
             }
@@ -1209,9 +1209,9 @@ internal partial class Module1
 
     internal unsafe static e_QS_RESULT QSC_DestroyControlInstance(s_QSC_ControlInstance* hControlInstance)
     {
-        GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)hControlInstance + 684)));
-        ((HttpListener)gCHandle.Target).Close();
-        gCHandle.Free();
+        GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)hControlInstance + 684)));
+        ((HttpListener)gcHandle.Target).Close();
+        gcHandle.Free();
         GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)hControlInstance + 688))).Free();
         QSSYS_FreeBasic(hControlInstance);
         return e_QS_RESULT.QS_SUCCESS;
@@ -1245,23 +1245,23 @@ internal partial class Module1
     {
         if (pBuffer != null && nBufferLen > 0)
         {
-            uint num = nBufferLen;
+            uint bytesLeft = nBufferLen;
             byte* ptr;
-            // num counts the bytes from ptr to the end of the buffer, so it stays equal to
+            // bytesLeft counts the bytes from ptr to the end of the buffer, so it stays equal to
             // nBufferLen minus the offset of ptr.
-            for (ptr = pBuffer; num > 0 && 0x7E != *ptr; ptr++)
+            for (ptr = pBuffer; bytesLeft > 0 && 0x7E != *ptr; ptr++)
             {
-                num--;
+                bytesLeft--;
             }
             // Two bytes must follow the marker for the sum below to be read inside the buffer.
-            if (num > 2)
+            if (bytesLeft > 2)
             {
                 // The two bytes after the marker are added as unsigned values. The match is kept
                 // only if the bytes left, counting the marker itself, are more than that sum.
                 // Example: 10 bytes left with 0x03 and 0x04 after the marker gives 10 > 7, so the
                 // pointer is returned. With 0x05 and 0x05 it gives 10 > 10, which is false, so the
                 // result is null.
-                if (num > *(ptr + 1) + *(ptr + 2))
+                if (bytesLeft > *(ptr + 1) + *(ptr + 2))
                 {
                     return ptr;
                 }
@@ -1325,21 +1325,21 @@ internal partial class Module1
         writer.Close();
         stream.Flush();
         byte[] buffer = stream.ToArray();
-        uint num = (uint)buffer.Length;
-        sbyte* ptr = (sbyte*)QSSYS_AllocBasic(num);
+        uint length = (uint)buffer.Length;
+        sbyte* ptr = (sbyte*)QSSYS_AllocBasic(length);
         if (ptr != null)
         {
-            Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)num);
+            Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)length);
         }
         // Skips the first three bytes because a UTF-8 XmlTextWriter over a stream writes the
         // byte-order mark first. The rest is decoded as UTF-8, the encoding it was written in. The
         // native buffer is freed right after, so the string must be built before QSSYS_FreeBasic.
-        packet = new string(ptr, 3, (int)num - 3, Encoding.UTF8);
+        packet = new string(ptr, 3, (int)length - 3, Encoding.UTF8);
         QSSYS_FreeBasic(ptr);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool ValidateXml(s_QSC_ControlInstance* pControl, string @string)
+    internal unsafe static bool ValidateXml(s_QSC_ControlInstance* pControl, string soapData)
     {
         // Always reports the XML as valid, so the validation-error branch in HandleXmlPacket is
         // never taken.
@@ -1353,20 +1353,20 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void HandleXmlPacket(s_QSC_ControlInstance* pControl, string soapData, string UserHostAddress, GCHandle Contexthandle)
     {
-        bool flag = false;
+        bool failed = false;
         string text = null;
         if (!ValidateXml(pControl, soapData))
         {
-            flag = true;
+            failed = true;
             text = "Error validate XML";
         }
         else if (!HandleXML(pControl, soapData, UserHostAddress, Contexthandle))
         {
-            flag = true;
+            failed = true;
             text = "Internal XML error";
         }
 
-        if (flag)
+        if (failed)
         {
             string packet = null;
             CreateXmlFaultMessage(pControl, ref packet, null, text, "Sender");
@@ -1379,8 +1379,8 @@ internal partial class Module1
             // sent.
             if (*(int*)((byte*)pControl + 684) != 0)
             {
-                GCHandle gCHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)pControl + 684)));
-                HttpListener listener = (HttpListener)gCHandle.Target;
+                GCHandle gcHandle = GCHandle.FromIntPtr(new IntPtr(*(int*)((byte*)pControl + 684)));
+                HttpListener listener = (HttpListener)gcHandle.Target;
                 // After a fault reply, the listener is stopped and started again. Whatever was
                 // queued on it at that moment is dropped.
                 listener.Stop();
@@ -1471,15 +1471,15 @@ internal partial class Module1
         writer.Close();
         stream.Flush();
         byte[] buffer = stream.ToArray();
-        uint num = (uint)buffer.Length;
-        sbyte* ptr = (sbyte*)QSSYS_AllocBasic(num);
+        uint length = (uint)buffer.Length;
+        sbyte* ptr = (sbyte*)QSSYS_AllocBasic(length);
         if (ptr != null)
         {
-            Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)num);
+            Marshal.Copy(buffer, 0, new IntPtr(ptr), (int)length);
         }
         // Drops the three UTF-8 byte-order-mark bytes. The remaining bytes are decoded as UTF-8 and
         // copied into the string before the native buffer is freed.
-        packet = new string(ptr, 3, (int)num - 3, Encoding.UTF8);
+        packet = new string(ptr, 3, (int)length - 3, Encoding.UTF8);
         QSSYS_FreeBasic(ptr);
     }
 }
