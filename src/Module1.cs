@@ -531,146 +531,146 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void XmlDocToQSDColorInformation(XmlDocument Doc, s_QSC_ColorInformation* sColorInformation)
     {
-        XmlNodeList elementsByTagName;
-        if ((elementsByTagName = Doc.GetElementsByTagName("FrameBackground")).Count > 0)
+        XmlNodeList frameBackground;
+        if ((frameBackground = Doc.GetElementsByTagName("FrameBackground")).Count > 0)
         {
             // InnerXml is used rather than InnerText, so any child markup or entity text reaches
             // Convert as written. The cast to int keeps only the low 32 bits of the value.
-            string innerXml = elementsByTagName.Item(0).InnerXml;
+            string innerXml = frameBackground.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 4) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 4598036);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 4) = 4598036;
         }
-        XmlNodeList elementsByTagName2;
-        if ((elementsByTagName2 = Doc.GetElementsByTagName("FrameEdgeShadowExternal")).Count > 0)
+        XmlNodeList frameEdgeShadowExternal;
+        if ((frameEdgeShadowExternal = Doc.GetElementsByTagName("FrameEdgeShadowExternal")).Count > 0)
         {
-            string innerXml = elementsByTagName2.Item(0).InnerXml;
+            string innerXml = frameEdgeShadowExternal.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 8) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 5265995);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 8) = 5265995;
         }
-        XmlNodeList elementsByTagName3;
-        if ((elementsByTagName3 = Doc.GetElementsByTagName("FrameEdgeLightExternal")).Count > 0)
+        XmlNodeList frameEdgeLightExternal;
+        if ((frameEdgeLightExternal = Doc.GetElementsByTagName("FrameEdgeLightExternal")).Count > 0)
         {
-            string innerXml = elementsByTagName3.Item(0).InnerXml;
+            string innerXml = frameEdgeLightExternal.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 12) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 8425856);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 12) = 8425856;
         }
-        XmlNodeList elementsByTagName4;
-        if ((elementsByTagName4 = Doc.GetElementsByTagName("ButtonUpBackground")).Count > 0)
+        XmlNodeList buttonUpBackground;
+        if ((buttonUpBackground = Doc.GetElementsByTagName("ButtonUpBackground")).Count > 0)
         {
-            string innerXml = elementsByTagName4.Item(0).InnerXml;
+            string innerXml = buttonUpBackground.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 16) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 5718581);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 16) = 5718581;
         }
-        XmlNodeList elementsByTagName5;
-        if ((elementsByTagName5 = Doc.GetElementsByTagName("BtClrTextUp")).Count > 0)
+        XmlNodeList btClrTextUp;
+        if ((btClrTextUp = Doc.GetElementsByTagName("BtClrTextUp")).Count > 0)
         {
-            string innerXml = elementsByTagName5.Item(0).InnerXml;
+            string innerXml = btClrTextUp.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 28) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12961221);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 28) = 12961221;
         }
-        XmlNodeList elementsByTagName6;
-        if ((elementsByTagName6 = Doc.GetElementsByTagName("BtUp3DShadow")).Count > 0)
+        XmlNodeList btUp3DShadow;
+        if ((btUp3DShadow = Doc.GetElementsByTagName("BtUp3DShadow")).Count > 0)
         {
-            string innerXml = elementsByTagName6.Item(0).InnerXml;
+            string innerXml = btUp3DShadow.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 24) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1322260);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 24) = 1322260;
         }
-        XmlNodeList elementsByTagName7;
-        if ((elementsByTagName7 = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
+        XmlNodeList btDown3DLight;
+        if ((btDown3DLight = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
         {
-            string innerXml = elementsByTagName7.Item(0).InnerXml;
+            string innerXml = btDown3DLight.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 40) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12632256);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 40) = 12632256;
         }
-        XmlNodeList elementsByTagName8;
-        if ((elementsByTagName8 = Doc.GetElementsByTagName("ButtonDownBackground")).Count > 0)
+        XmlNodeList buttonDownBackground;
+        if ((buttonDownBackground = Doc.GetElementsByTagName("ButtonDownBackground")).Count > 0)
         {
-            string innerXml = elementsByTagName8.Item(0).InnerXml;
+            string innerXml = buttonDownBackground.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 32) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 5718581);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 32) = 5718581;
         }
-        XmlNodeList elementsByTagName9;
-        if ((elementsByTagName9 = Doc.GetElementsByTagName("BtClrTextDown")).Count > 0)
+        XmlNodeList btClrTextDown;
+        if ((btClrTextDown = Doc.GetElementsByTagName("BtClrTextDown")).Count > 0)
         {
-            string innerXml = elementsByTagName9.Item(0).InnerXml;
+            string innerXml = btClrTextDown.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 44) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1166530);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 44) = 1166530;
         }
-        XmlNodeList elementsByTagName10;
-        if ((elementsByTagName10 = Doc.GetElementsByTagName("BtDown3DShadow")).Count > 0)
+        XmlNodeList btDown3DShadow;
+        if ((btDown3DShadow = Doc.GetElementsByTagName("BtDown3DShadow")).Count > 0)
         {
-            string innerXml = elementsByTagName10.Item(0).InnerXml;
+            string innerXml = btDown3DShadow.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 36) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12632256);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 36) = 12632256;
         }
-        XmlNodeList elementsByTagName11;
-        if ((elementsByTagName11 = Doc.GetElementsByTagName("BtUp3DLight")).Count > 0)
+        XmlNodeList btUp3DLight;
+        if ((btUp3DLight = Doc.GetElementsByTagName("BtUp3DLight")).Count > 0)
         {
-            string innerXml = elementsByTagName11.Item(0).InnerXml;
+            string innerXml = btUp3DLight.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 20) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 12632256);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 20) = 12632256;
         }
-        XmlNodeList elementsByTagName12;
+        XmlNodeList btDown3DLightAgain;
         // BtDown3DLight is read a second time into offset 40. This later write wins, so when the
         // element is missing or empty the final value is 1322260, not 12632256.
-        if ((elementsByTagName12 = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
+        if ((btDown3DLightAgain = Doc.GetElementsByTagName("BtDown3DLight")).Count > 0)
         {
-            string innerXml = elementsByTagName12.Item(0).InnerXml;
+            string innerXml = btDown3DLightAgain.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 40) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1322260);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 40) = 1322260;
         }
-        XmlNodeList elementsByTagName13;
+        XmlNodeList dialogEdgeSize;
         // The two edge sizes at offsets 48 and 52 are plain counts with defaults 3 and 1. They are
         // parsed the same way as the colours.
-        if ((elementsByTagName13 = Doc.GetElementsByTagName("DialogEdgeSize")).Count > 0)
+        if ((dialogEdgeSize = Doc.GetElementsByTagName("DialogEdgeSize")).Count > 0)
         {
-            string innerXml = elementsByTagName13.Item(0).InnerXml;
+            string innerXml = dialogEdgeSize.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 48) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 3);
         }
         else
         {
             *(int*)((byte*)sColorInformation + 48) = 3;
         }
-        XmlNodeList elementsByTagName14;
-        if ((elementsByTagName14 = Doc.GetElementsByTagName("ButtonEdgeSize")).Count > 0)
+        XmlNodeList buttonEdgeSize;
+        if ((buttonEdgeSize = Doc.GetElementsByTagName("ButtonEdgeSize")).Count > 0)
         {
-            string innerXml = elementsByTagName14.Item(0).InnerXml;
+            string innerXml = buttonEdgeSize.Item(0).InnerXml;
             *(int*)((byte*)sColorInformation + 52) = ((innerXml != "") ? ((int)Convert.ToUInt64(innerXml)) : 1);
         }
         else
