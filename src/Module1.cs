@@ -58,13 +58,13 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static __enative_startup_state __native_startup_state;
 
-    // cexitOwed: this module started the native part and owes a _cexit at the end.
     [FixedAddressValueType]
     internal static bool perProcessInitialized;
 
     [FixedAddressValueType]
     internal static bool nativeInitialized;
 
+    // Set when this module started the native part and owes a _cexit at the end.
     [FixedAddressValueType]
     internal static bool cexitOwed;
 
